@@ -119,7 +119,7 @@ namespace vs2017_oldversion_clean
 
                         MoveDir(fromDir, toDir);
 
-                        srcs += string.Format("src:{0}\r\ndst:{1}", fromDir, toDir);
+                        srcs += string.Format("src:{0}\r\ndst:{1}\r\n", fromDir, toDir);
 
                         cnt++;
                         if (cnt == item.Value.m_DicVersions.Count - 1)
@@ -130,7 +130,7 @@ namespace vs2017_oldversion_clean
                     item.Value.cOperate = srcs;
                     this.Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            this.dataGridComponents.InvalidateVisual();
+                            this.dataGridComponents.Items.Refresh();
                         }));
 
                     var message = string.Format(" Move {0}/{1} ,{2}", progress , m_DicCompontes.Count, srcs.Replace("\r\n",","));
@@ -216,7 +216,7 @@ namespace vs2017_oldversion_clean
 
             this.dataGridComponents.ItemsSource = m_DicCompontes.Values;
 
-            this.dataGridComponents.InvalidateVisual();
+            this.dataGridComponents.Items.Refresh();
 
             this.addMessage("读取到记录数：" + m_DicCompontes.Count);
             
