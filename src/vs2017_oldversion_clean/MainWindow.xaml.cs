@@ -73,6 +73,12 @@ namespace vs2017_oldversion_clean
             this.btnScan.IsEnabled = true;
             this.txtPath.IsReadOnly = false;
 
+            if (e.Error != null)
+            {
+                this.addMessage("移动失败：" + e.Error.Message);
+                return;
+            }
+
             this.moveProgrssBar.Value = this.moveProgrssBar.Maximum;
 
         }
@@ -156,9 +162,18 @@ namespace vs2017_oldversion_clean
         {
             
 
-            DirectoryInfo rootDir = new DirectoryInfo(this.txtPath.Text);
+            DirectoryInfo[] dirs;
+            try
+            {
+                DirectoryInfo rootDir = new DirectoryInfo(this.txtPath.Text);
 
-            var dirs = rootDir.GetDirectories();
+                dirs = rootDir.GetDirectories();
+            }
+            catch (Exception se)
+            {
+                this.addMessage("读取目录失败：" + se.Message);
+                return;
+            }
 
 
             m_DicCompontes.Clear();
@@ -179,7 +194,7 @@ namespace vs2017_oldversion_clean
 
                 foreach (var item2 in tokens)
                 {
-                    if (item2.ToLower().IndexOf("version") == -1)
+                    if (!item2.ToLower().StartsWith("version="))
                     {
                         componentName += item2 + ",";
                     }
