@@ -49,7 +49,7 @@ namespace vs2017_oldversion_clean
     {
         private System.ComponentModel.BackgroundWorker m_BackgroundWorker;
         private string outputDir = "Old_Version_Temp";
-        SortedDictionary<string, ComponentInfo> m_DicCompontes = new SortedDictionary<string, ComponentInfo>();
+        SortedDictionary<string, ComponentInfo> m_DicComponents = new SortedDictionary<string, ComponentInfo>();
 
         private string currentPath = "";
         public MainWindow()
@@ -79,7 +79,7 @@ namespace vs2017_oldversion_clean
                 return;
             }
 
-            this.moveProgrssBar.Value = this.moveProgrssBar.Maximum;
+            this.moveProgressBar.Value = this.moveProgressBar.Maximum;
 
         }
 
@@ -90,7 +90,7 @@ namespace vs2017_oldversion_clean
             this.Dispatcher.BeginInvoke(new Action(
                 () =>
                 {
-                    this.moveProgrssBar.Value = progress;
+                    this.moveProgressBar.Value = progress;
                 }));
             
         }
@@ -106,7 +106,7 @@ namespace vs2017_oldversion_clean
                 Directory.CreateDirectory(destDir);
             }
             int progress = 0;
-            foreach (var item in this.m_DicCompontes)
+            foreach (var item in this.m_DicComponents)
             {
 
                 progress++;
@@ -139,7 +139,7 @@ namespace vs2017_oldversion_clean
                             this.dataGridComponents.Items.Refresh();
                         }));
 
-                    var message = string.Format(" Move {0}/{1} ,{2}", progress , m_DicCompontes.Count, srcs.Replace("\r\n",","));
+                    var message = string.Format(" Move {0}/{1} ,{2}", progress , m_DicComponents.Count, srcs.Replace("\r\n",","));
                     this.addMessage(message);
 
                     worker.ReportProgress(progress);
@@ -176,7 +176,7 @@ namespace vs2017_oldversion_clean
             }
 
 
-            m_DicCompontes.Clear();
+            m_DicComponents.Clear();
 
             foreach (var item in dirs)
             {
@@ -206,12 +206,12 @@ namespace vs2017_oldversion_clean
 
                 if (version != "")
                 {
-                    if (m_DicCompontes.ContainsKey(componentName))
+                    if (m_DicComponents.ContainsKey(componentName))
                     {
 
                         var vs = version.Split(new char[] { '=' });
 
-                        m_DicCompontes[componentName].m_DicVersions.Add(
+                        m_DicComponents[componentName].m_DicVersions.Add(
                             new Version(vs[1]), new Tuple<string, string>(version, item.FullName));
                     }
                     else
@@ -224,16 +224,16 @@ namespace vs2017_oldversion_clean
                         newComponent.m_DicVersions.Add(
                             new Version(vs[1]), new Tuple<string, string>(version, item.FullName));
 
-                        m_DicCompontes.Add(componentName, newComponent);
+                        m_DicComponents.Add(componentName, newComponent);
                     }
                 }
             }
 
-            this.dataGridComponents.ItemsSource = m_DicCompontes.Values;
+            this.dataGridComponents.ItemsSource = m_DicComponents.Values;
 
             this.dataGridComponents.Items.Refresh();
 
-            this.addMessage("读取到记录数：" + m_DicCompontes.Count);
+            this.addMessage("读取到记录数：" + m_DicComponents.Count);
             
         }
 
@@ -245,8 +245,8 @@ namespace vs2017_oldversion_clean
             this.btnScan.IsEnabled = false;
             this.txtPath.IsReadOnly = true;
 
-            this.moveProgrssBar.Maximum = m_DicCompontes.Count;
-            this.moveProgrssBar.Value = 0;
+            this.moveProgressBar.Maximum = m_DicComponents.Count;
+            this.moveProgressBar.Value = 0;
             m_BackgroundWorker.RunWorkerAsync();
 
 
@@ -276,9 +276,9 @@ namespace vs2017_oldversion_clean
 
             string[] files = Directory.GetFiles(fromDir);
 
-            foreach (string formFile in files)
+            foreach (string fromFile in files)
             {
-                string fileName = System.IO.Path.GetFileName(formFile);
+                string fileName = System.IO.Path.GetFileName(fromFile);
                 string toFile = System.IO.Path.Combine(toDir, fileName);
 
 
@@ -286,7 +286,7 @@ namespace vs2017_oldversion_clean
                 {
                     File.Delete(toFile);
                 }
-                File.Move(formFile, toFile);
+                File.Move(fromFile, toFile);
             }
 
             string[] fileDirs = Directory.GetDirectories(fromDir);
